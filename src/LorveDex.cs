@@ -51,7 +51,15 @@ namespace LorveDex
 			byte[] b = new byte[(Convert.ToInt32(fs.Length)) + 1];
 			fs.Read(b, 0, b.Length);
 			// écriture du fichier compressé
-			fs2 = new FileStream(NomFichierCompresse, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+			try
+			{
+				fs2 = new FileStream(NomFichierCompresse, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+			}
+			catch
+			{
+				fs.Close();
+				throw;
+			}
 			gs = new GZipStream(fs2, CompressionMode.Compress);
 
 			gs.Write(b, 0, b.Length - 1);
@@ -83,7 +91,15 @@ namespace LorveDex
 			NbLu = ReadAllBytesFromStream(gs, ref b);
 
 			// écriture du fichier décompressé dans un fichier
-			fs2 = new FileStream(sDecompressedFile, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+			try
+			{
+				fs2 = new FileStream(sDecompressedFile, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+			}
+			catch
+			{
+				fs.Close();
+				throw;
+			}
 			fs2.Write(b, 0, NbLu);
 
 			// on ferme les streams

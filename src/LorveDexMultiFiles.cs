@@ -81,7 +81,7 @@ namespace LorveDex
                     break;
             }
 
-            if (((File)Files[i]).FileName == filename)
+            if (i <= Files.Count && ((File)Files[i]).FileName == filename)
             {
                 var fs = new System.IO.FileStream(pDestination, System.IO.FileMode.Create);
                 fs.Write(((File)Files[i]).Data, 0, ((File)Files[i]).Data.Length);
@@ -97,8 +97,13 @@ namespace LorveDex
         {
             if (!Directory.Exists(pDestinationPath))
                 Directory.CreateDirectory(pDestinationPath);
+            string fullDestinationPath = Path.GetFullPath(pDestinationPath + @"\");
             foreach (File tmp in Files)
             {
+                // refus des noms qui sortent du répertoire de destination
+                if (!Path.GetFullPath(pDestinationPath + @"\" + tmp.FileName).StartsWith(fullDestinationPath, StringComparison.Ordinal))
+                    throw new Exception("Fichier " + tmp.FileName + " hors du répertoire " + pDestinationPath);
+
                 // création des répertoires manquants
                 if (tmp.FileName.Contains(@"\"))
                 {
@@ -121,7 +126,7 @@ namespace LorveDex
             BinaryFormatter br = new BinaryFormatter();
             br.Serialize(ms, Files);
             // compression de bFiles: résultat dans bGzFiles par le stream persistant (fichier gz)
-            cFiles = ms.GetBuffer();
+            cFiles = ms.ToArray();
             var resultat = new MemoryStream();
 
             // compression du buffer uniquement possible dans un stream persitant (fichier gz): écriture dans un tampon temporaire uniquement
@@ -164,43 +169,51 @@ namespace LorveDex
         public void ReadFromGz(string pGzFileName, string DecryptPassword = "")
         {
             // lire le fichier dans un stream
-            var fs = new FileStream(pGzFileName, FileMode.Open);
+            var fs = new FileStream(pGzFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
             GZipStream cs = null;
             MemoryStream resultat = new MemoryStream();
             byte[] bGZ;
             long nbLu;
-            if (DecryptPassword != "")
+            try
             {
-                string strChaine = LorveDex.MD5("¨$" + DecryptPassword + "¤ ");
-                byte[] key, iv = new byte[] { 4, 8, 45, 54, 27, 192, 99, 28 };
-                UTF8Encoding UTF8 = new UTF8Encoding();
-                // lire le fichier source vers bCompressed (mémoire)
-                bGZ = new byte[(int)fs.Length + 1];
-                fs.Read(bGZ, 0, (int)fs.Length);
-                // decrypter
-                key = UTF8.GetBytes(strChaine);
-                TripleDESCryptoServiceProvider tdsp = new TripleDESCryptoServiceProvider();
-                ICryptoTransform ct = tdsp.CreateDecryptor(key, iv);
-                MemoryStream ms = new MemoryStream();
-                CryptoStream cs2 = new CryptoStream(ms, ct, CryptoStreamMode.Write);
-                cs2.Write(bGZ, 0, bGZ.Length - 1);
-                cs2.FlushFinalBlock();  // attention obligation de fermer (flush) le stream pour que GZIP puisse utiliser les  octets
+                if (DecryptPassword != "")
+                {
+                    string strChaine = LorveDex.MD5("¨$" + DecryptPassword + "¤ ");
+                    byte[] key, iv = new byte[] { 4, 8, 45, 54, 27, 192, 99, 28 };
+                    UTF8Encoding UTF8 = new UTF8Encoding();
+                    // lire le fichier source vers bCompressed (mémoire)
+                    bGZ = new byte[(int)fs.Length + 1];
+                    fs.Read(bGZ, 0, (int)fs.Length);
+                    // decrypter
+                    key = UTF8.GetBytes(strChaine);
+                    TripleDESCryptoServiceProvider tdsp = new TripleDESCryptoServiceProvider();
+                    ICryptoTransform ct = tdsp.CreateDecryptor(key, iv);
+                    MemoryStream ms = new MemoryStream();
+                    CryptoStream cs2 = new CryptoStream(ms, ct, CryptoStreamMode.Write);
+                    cs2.Write(bGZ, 0, bGZ.Length - 1);
+                    cs2.FlushFinalBlock();  // attention obligation de fermer (flush) le stream pour que GZIP puisse utiliser les  octets
 
-                // décompresser bGZ le résultat bUnCompressFiles
-                ms.Position = 0;
-                cs = new GZipStream(ms, CompressionMode.Decompress);
-                bGZ = new byte[bGZ.Length * 20 + 1];
-                nbLu = LorveDex.ReadAllBytesFromStream(cs, ref bGZ);
-                cs2.Close();
-                cs.Close();
+                    // décompresser bGZ le résultat bUnCompressFiles
+                    ms.Position = 0;
+                    cs = new GZipStream(ms, CompressionMode.Decompress);
+                    bGZ = new byte[bGZ.Length * 20 + 1];
+                    nbLu = LorveDex.ReadAllBytesFromStream(cs, ref bGZ);
+                    cs2.Close();
+                    cs.Close();
+                }
+                else
+                {
+                    // décompresser bGZ le résultat bUnCompressFiles
+                    cs = new GZipStream(fs, CompressionMode.Decompress);
+                    bGZ = new byte[(int)(fs.Length * 20) + 1];
+                    nbLu = LorveDex.ReadAllBytesFromStream(cs, ref bGZ);
+                    cs.Close();
+                }
             }
-            else
+            catch
             {
-                // décompresser bGZ le résultat bUnCompressFiles
-                cs = new GZipStream(fs, CompressionMode.Decompress);
-                bGZ = new byte[(int)(fs.Length * 20) + 1];
-                nbLu = LorveDex.ReadAllBytesFromStream(cs, ref bGZ);
-                cs.Close();
+                fs.Close();
+                throw;
             }
 
             fs.Close();

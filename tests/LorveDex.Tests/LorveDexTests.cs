@@ -83,6 +83,13 @@ namespace LorveDex.Tests
                 Exception missing = Assert.Throws<Exception>(() => read.ExportFile("c.txt", Path.Combine(destination, "c.txt")));
                 Assert.Contains("introuvable", missing.Message);
             }
+
+            var outside = new LorveDexMultiFiles();
+            outside.BasePath = folder + @"\sub\";
+            outside.AddFile(@"..\a.txt");
+            string target = NewFolder();
+            Assert.Throws<Exception>(() => outside.ExportAllFiles(Path.Combine(target, "all")));
+            Assert.False(System.IO.File.Exists(Path.Combine(target, "a.txt")));
         }
 
         [Fact]

@@ -2,12 +2,9 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 
 namespace LorveDex
@@ -24,7 +21,7 @@ namespace LorveDex
         public Collection Files;
         public string BasePath;
 
-        public LorveDexMultiFiles() : base()
+        public LorveDexMultiFiles()
         {
             Files = new Collection();
             BasePath = "";

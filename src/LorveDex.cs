@@ -171,7 +171,6 @@ namespace LorveDex
 			{
 				Encoding ISOEncoding = Encoding.GetEncoding("ISO-8859-1");
 				byte[] bDecompressed;
-				int nbLu;
 				if (DecryptPassword == "")
 				{
 					fs = new FileStream(pSourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -183,7 +182,7 @@ namespace LorveDex
 					FileInfo fi;
 					fi = new FileInfo(pSourceFile);
 					bDecompressed = new byte[(Convert.ToInt32(fi.Length) * 20) + 1];
-					nbLu = ReadAllBytesFromStream(cs, ref bDecompressed);
+					ReadAllBytesFromStream(cs, ref bDecompressed);
 
 					// on ferme les streams
 					if (fs is object)

@@ -80,7 +80,7 @@ namespace LorveDex
 
             if (i <= Files.Count && ((File)Files[i]).FileName == filename)
             {
-                var fs = new System.IO.FileStream(pDestination, System.IO.FileMode.Create);
+                var fs = new FileStream(pDestination, FileMode.Create);
                 fs.Write(((File)Files[i]).Data, 0, ((File)Files[i]).Data.Length);
                 fs.Close();
             }
@@ -170,7 +170,7 @@ namespace LorveDex
             GZipStream cs = null;
             MemoryStream resultat = new MemoryStream();
             byte[] bGZ;
-            long nbLu;
+            int nbLu;
             try
             {
                 if (DecryptPassword != "")
@@ -215,13 +215,13 @@ namespace LorveDex
 
             fs.Close();
             // bUnCompressFiles est maintenant rempli et trouve nbLu octets
-            resultat.Write(bGZ, 0, (int)nbLu);
+            resultat.Write(bGZ, 0, nbLu);
 
             // on resérialise bUnCompressFiles qui a normalement les bons octets
             var br = new BinaryFormatter();
             br.Binder = new DeserialiseBinderAssemblyInvariant();
             resultat.Position = 0;
-            Files = (Collection)(br.Deserialize(resultat));
+            Files = (Collection)br.Deserialize(resultat);
         }
 
 

@@ -12,13 +12,13 @@ namespace LorveDex
 		public static string MD5(string pStr, bool pModeCompatible = false)
 		{
 			MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-			byte[] bFile;
+			byte[] bStr;
 			byte[] bResult;
 			if (pModeCompatible)
 			{
 				StringBuilder sb = new StringBuilder();
-				bFile = Encoding.Default.GetBytes(pStr);
-				bResult = md5.ComputeHash(bFile);
+				bStr = Encoding.Default.GetBytes(pStr);
+				bResult = md5.ComputeHash(bStr);
 				md5.Clear();
 				foreach (byte b in bResult)
 				{
@@ -34,8 +34,8 @@ namespace LorveDex
 			}
 			else
 			{
-				bFile = Encoding.UTF8.GetBytes(pStr);
-				bResult = md5.ComputeHash(bFile);
+				bStr = Encoding.UTF8.GetBytes(pStr);
+				bResult = md5.ComputeHash(bStr);
 				md5.Clear();
 				return Convert.ToBase64String(bResult);
 			}

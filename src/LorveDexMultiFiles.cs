@@ -120,8 +120,8 @@ namespace LorveDex
             // sérialisation de Files (mémoire), résultat de bFiles
             MemoryStream ms = new MemoryStream();
             byte[] cFiles;
-            BinaryFormatter br = new BinaryFormatter();
-            br.Serialize(ms, Files);
+            BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Serialize(ms, Files);
             // compression de bFiles: résultat dans bGzFiles par le stream persistant (fichier gz)
             cFiles = ms.ToArray();
             var resultat = new MemoryStream();
@@ -218,10 +218,10 @@ namespace LorveDex
             resultat.Write(bGZ, 0, nbLu);
 
             // on resérialise bUnCompressFiles qui a normalement les bons octets
-            var br = new BinaryFormatter();
-            br.Binder = new DeserialiseBinderAssemblyInvariant();
+            var formatter = new BinaryFormatter();
+            formatter.Binder = new DeserialiseBinderAssemblyInvariant();
             resultat.Position = 0;
-            Files = (Collection)br.Deserialize(resultat);
+            Files = (Collection)formatter.Deserialize(resultat);
         }
 
 
